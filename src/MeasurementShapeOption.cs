@@ -1,0 +1,11 @@
+namespace Rendario.Applications.Perseus.Common.ViewModels
+{
+    public enum MeasurementShapeOption
+    {
+        /// <summary>
+        /// None is the default value, zero, so an unset option means no shape.
+        /// </summary>
+        None,
+        Circular
+    }
+}
