@@ -1,5 +1,5 @@
 // Stand-in for the host application's plug-in interfaces, which cannot be had here: the members
-// that the view models call, which the host's layers and services implement (see Host.cs).
+// that the view models call. Here TileLayer.cs and HostServices.cs implement them for the host.
 namespace Rendario.Applications.Perseus.Plugin.Interfaces
 {
     using System;
