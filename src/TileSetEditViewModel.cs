@@ -1403,13 +1403,13 @@ namespace Rendario.Applications.Perseus.Common.ViewModels
             {
                 if (this.CurrentTileLayer != null)
                 {
-                    if (value == null || value > this.CurrentTileLayerLimits.OriginTiltMax.ToRendarioType() || value < this.CurrentTileLayerLimits.OriginTiltMin.ToRendarioType())
+                    if (value != null && (value > this.CurrentTileLayerLimits.OriginTiltMax.ToRendarioType() || value < this.CurrentTileLayerLimits.OriginTiltMin.ToRendarioType()))
                     {
                         throw new ValidationException(string.Format("Must be between {0} and {1}", this.CurrentTileLayerLimits.OriginTiltMin.ToRendarioType().ToString("0.##"), this.CurrentTileLayerLimits.OriginTiltMax.ToRendarioType().ToString("0.##")));
                     }
 
                     Position origin = this.CurrentTileLayer.Origin;
-                    this.CurrentTileLayer.Origin = new Position(origin.X, origin.Y, origin.Z, origin.R, value.ToBase(), origin.BT);
+                    this.CurrentTileLayer.Origin = new Position(origin.X, origin.Y, origin.Z, origin.R, value?.ToBase(), origin.BT);
                     this.OnPropertyChanged("OriginTilt");
                 }
             }
@@ -1558,8 +1558,6 @@ namespace Rendario.Applications.Perseus.Common.ViewModels
                     }
                     else
                     {
-                        // This calls the OriginTilt setter, which throws on null, so turning the
-                        // option off fails.
                         this.OriginTilt = null;
                     }
 

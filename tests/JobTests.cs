@@ -33,5 +33,27 @@ namespace Rendario.Applications.Perseus.Common.ViewModels.Tests
             Assert.False(viewModel.CanEditAcquisitionParameters);
             Assert.False(viewModel.CanEditDisplayName);
         }
+
+        [Fact]
+        public void Job10_UseStageRecordsTheMicroscopesZAndTiltAndOffRemovesThem()
+        {
+            Position stage = new Position(null, null, Mm(3).ToBase(), null, Deg(20).ToBase(), null);
+            TestHost host = new TestHost(new MicroscopeManager(stage));
+            TileSetEditViewModel viewModel = host.ViewModel;
+
+            viewModel.UseStageZ = true;
+            viewModel.UseStageT = true;
+
+            Assert.Equal(3.0, InMm(viewModel.OriginZ), 9);
+            Assert.Equal(20.0, viewModel.OriginTilt.GetValue(AngleUnit.Degrees), 9);
+
+            viewModel.UseStageZ = false;
+            viewModel.UseStageT = false;
+
+            Assert.False(viewModel.UseStageT);
+            Assert.Null(host.Layer.Origin.Z);
+            Assert.Null(host.Layer.Origin.AT);
+            Assert.NotNull(host.Layer.Origin.X);
+        }
     }
 }
