@@ -5,7 +5,7 @@ namespace Rendario.Types
     using System;
 
     /// <summary>
-    /// Units of length, each given as the number of units in one metre.
+    /// Units of length.
     /// </summary>
     public enum LinearUnit
     {
@@ -30,6 +30,8 @@ namespace Rendario.Types
     public class Length
     {
         private static readonly LinearUnit[] DisplayUnits = { LinearUnit.Meters, LinearUnit.Millimeters, LinearUnit.Micrometers, LinearUnit.Nanometers };
+
+        private static readonly string[] Symbols = { "m", "mm", "µm", "nm" };
 
         private readonly double meters;
 
@@ -63,8 +65,7 @@ namespace Rendario.Types
                 }
             }
 
-            string[] symbols = { "m", "mm", "µm", "nm" };
-            return this.GetValue(unit).ToString(format) + " " + symbols[(int)unit];
+            return this.GetValue(unit).ToString(format) + " " + Symbols[(int)unit];
         }
 
         public override string ToString()
@@ -177,17 +178,6 @@ namespace Rendario.Types
         public string ToString(string format)
         {
             return this.GetValue(AngleUnit.Degrees).ToString(format) + "°";
-        }
-
-        public override bool Equals(object obj)
-        {
-            Angle other = obj as Angle;
-            return other != null && other.radians == this.radians;
-        }
-
-        public override int GetHashCode()
-        {
-            return this.radians.GetHashCode();
         }
 
         public static bool operator <(Angle a, Angle b)
