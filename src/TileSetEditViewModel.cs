@@ -682,9 +682,15 @@ namespace Rendario.Applications.Perseus.Common.ViewModels
                 Length tileHeightDueToHeight = tileWidth * this.CurrentTileLayer.TilePixelHeight / this.CurrentTileLayer.TilePixelWidth;
                 Length initialTotalHeight = StagePositioning.GetTotalSize(this.CurrentTileLayer.Rows, tileHeight, new Percentage(this.CurrentTileLayer.VerticalOverlap * 100.0));
                 // Recomputes the rows so the total height stays about the same once tiles get
-                // taller or shorter. Tile count is checked only against newColumns × the old Rows,
-                // not against newRows.
+                // taller or shorter.
                 uint newRows = StagePositioning.GetTileCount(tileHeightDueToHeight, initialTotalHeight, new Percentage(this.CurrentTileLayer.VerticalOverlap * 100.0));
+
+                // Make sure that the new layout would not result in too many tiles.
+                if (newColumns * newRows > this.CurrentTileLayerLimits.TilesMax)
+                {
+                    throw new ValidationException(
+                        string.Format("This value would result in too many tiles. The limit is {0:n0}", this.CurrentTileLayerLimits.TilesMax));
+                }
 
                 try
                 {

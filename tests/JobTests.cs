@@ -92,6 +92,8 @@ namespace Rendario.Applications.Perseus.Common.ViewModels.Tests
             Assert.Equal(3.7 / 4.6, InMm(host.Layer.TileHfw.ToRendarioType()), 9);
             Assert.Equal(3.7, InMm(viewModel.TotalHfw), 9);
             Assert.Equal("Must be between 1 and 20." + Environment.NewLine + "Maximum tile count is 100.", Message(() => viewModel.Columns = 21));
+            Assert.Equal("This value would result in too many tiles. The limit is 100", Message(() => viewModel.Columns = 20));
+            Assert.Equal(new[] { 5u, 4u }, new[] { host.Layer.Columns, host.Layer.Rows });
         }
 
         [Fact]
