@@ -1998,9 +1998,9 @@ namespace Rendario.Applications.Perseus.Common.ViewModels
                     // against a torn-down object.
                     this.debounceTimer.Stop();
                     this.debounceTimer.Elapsed -= this.debounceTimer_Elapsed;
-                    // Setting the layer to null removes the layer and lock handlers. The
-                    // TileLayerResized handler on the layers manager stays attached.
+                    // Setting the layer to null removes the layer and lock handlers.
                     this.CurrentTileLayer = null;
+                    this.layersManager.TileLayerResized -= this.TileSetEditViewModel_TileLayerResized;
                 }
             }
         }
