@@ -1773,8 +1773,13 @@ namespace Rendario.Applications.Perseus.Common.ViewModels
                 AsyncValue<LayerDataSize> size = new AsyncValue<LayerDataSize>();
                 size.ValueChanged += (o, e) =>
                 {
-                    // Runs when the asynchronous size result comes in. It may run after the layer
-                    // has changed, and it uses the free space read before the request started.
+                    // Runs when the asynchronous size result comes in. It uses the free space read
+                    // before the request started, and a result for a layer no longer shown is dropped.
+                    if (tileLayer != this.CurrentTileLayer)
+                    {
+                        return;
+                    }
+
                     long spaceNeeded = size.GetValue().Total - size.GetValue().Acquired;
                     long imageSpaceNeeded = size.GetValue().Total;
                     this.DiskSpaceNeeded = new DiskSpace(spaceNeeded, availableSpace, imageSpaceNeeded);
