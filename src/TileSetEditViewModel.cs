@@ -187,7 +187,7 @@ namespace Rendario.Applications.Perseus.Common.ViewModels
                 this.useStageT = this.CurrentTileLayer.Origin.AT.HasValue;
                 this.StageZEnabled = this.UseStageZ && this.CanEditAcquisitionParameters;
                 this.StageTEnabled = this.UseStageT && this.CanEditAcquisitionParameters;
-                this.UpdateCanCanEditDisplayName();
+                this.UpdateCanEditDisplayName();
 
                 this.UpdateTileCount();
                 this.UpdateDiskSpaceNeeded();
@@ -198,7 +198,7 @@ namespace Rendario.Applications.Perseus.Common.ViewModels
         /// Checks the current layer's Permissions and lock, so it runs only when a layer is
         /// present.
         /// </summary>
-        private void UpdateCanCanEditDisplayName()
+        private void UpdateCanEditDisplayName()
         {
             this.CanEditDisplayName = this.CanRenameTileLayer();
         }
