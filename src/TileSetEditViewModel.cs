@@ -678,12 +678,12 @@ namespace Rendario.Applications.Perseus.Common.ViewModels
 
                 // This will keep the aspect ratio locked.
                 Length tileHeight = this.CurrentTileLayer.TileHfw.ToRendarioType() * this.CurrentTileLayer.TilePixelHeight / this.CurrentTileLayer.TilePixelWidth;
-                // Calculate tileHeight to respect the original pixel ratio
-                Length tileHeightDueToHeight = tileWidth * this.CurrentTileLayer.TilePixelHeight / this.CurrentTileLayer.TilePixelWidth;
+                // Calculate the new tile height to respect the original pixel ratio
+                Length newTileHeight = tileWidth * this.CurrentTileLayer.TilePixelHeight / this.CurrentTileLayer.TilePixelWidth;
                 Length initialTotalHeight = StagePositioning.GetTotalSize(this.CurrentTileLayer.Rows, tileHeight, new Percentage(this.CurrentTileLayer.VerticalOverlap * 100.0));
                 // Recomputes the rows so the total height stays about the same once tiles get
                 // taller or shorter.
-                uint newRows = StagePositioning.GetTileCount(tileHeightDueToHeight, initialTotalHeight, new Percentage(this.CurrentTileLayer.VerticalOverlap * 100.0));
+                uint newRows = StagePositioning.GetTileCount(newTileHeight, initialTotalHeight, new Percentage(this.CurrentTileLayer.VerticalOverlap * 100.0));
 
                 // Make sure that the new layout would not result in too many tiles.
                 if (newColumns * newRows > this.CurrentTileLayerLimits.TilesMax)
@@ -879,9 +879,9 @@ namespace Rendario.Applications.Perseus.Common.ViewModels
                 // Fits as many new-width tiles as cover the current total width. This uses the
                 // OverlapHorizontal property, which gives the same percentage as the other lines.
                 uint newColumns = StagePositioning.GetTileCount(newTileHfw, totalWidth, this.OverlapHorizontal);
-                // Calculate tileHeight to respect the original pixel ratio
-                Length tileHeightDueToHeight = newTileHfw * this.CurrentTileLayer.TilePixelHeight / this.CurrentTileLayer.TilePixelWidth;
-                uint newRows = StagePositioning.GetTileCount(tileHeightDueToHeight, totalHeight, new Percentage(this.CurrentTileLayer.VerticalOverlap * 100.0));
+                // Calculate the new tile height to respect the original pixel ratio
+                Length newTileHeight = newTileHfw * this.CurrentTileLayer.TilePixelHeight / this.CurrentTileLayer.TilePixelWidth;
+                uint newRows = StagePositioning.GetTileCount(newTileHeight, totalHeight, new Percentage(this.CurrentTileLayer.VerticalOverlap * 100.0));
 
                 // Make sure that the new layout would not result in too many tiles.
                 if (newRows * newColumns > this.CurrentTileLayerLimits.TilesMax)
