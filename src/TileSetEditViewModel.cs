@@ -1156,12 +1156,12 @@ namespace Rendario.Applications.Perseus.Common.ViewModels
                     {
                         // Scales the pixel fraction into percent units. The whole-percent and
                         // one-decimal candidates below are compared in these units.
-                        double inverse = 100.0;
+                        double percentScale = 100.0;
 
                         //remove 0.5 px from bottom/left edge...
-                        double lower = Math.Round(inverse * (double)(value - 0.5) / this.CurrentTileLayer.TilePixelHeight, 10);
+                        double lower = Math.Round(percentScale * (double)(value - 0.5) / this.CurrentTileLayer.TilePixelHeight, 10);
                         //add 0.49999 px to top/right edge...
-                        double raw = Math.Round(inverse * (double)(value + 0.49999) / this.CurrentTileLayer.TilePixelHeight, 10);
+                        double raw = Math.Round(percentScale * (double)(value + 0.49999) / this.CurrentTileLayer.TilePixelHeight, 10);
                         //floor raw % value to 2dp, basis of % values...
                         double raw_floored = Math.Floor(raw);
                         //floor raw % value to 1dp, basis of % set...
@@ -1188,7 +1188,7 @@ namespace Rendario.Applications.Perseus.Common.ViewModels
                             // Neither coarse candidate fits the window, so the exact ratio rounded
                             // to two decimals is used. It can round back to a pixel count one off
                             // from the request.
-                            final = Math.Round((100.0 * (double)(value) / this.CurrentTileLayer.TilePixelHeight), 2);//hope for the best!
+                            final = Math.Round((percentScale * (double)(value) / this.CurrentTileLayer.TilePixelHeight), 2);//hope for the best!
                         }
 
                         //build %
@@ -1243,12 +1243,12 @@ namespace Rendario.Applications.Perseus.Common.ViewModels
 
                     if (value != null)
                     {
-                        double inverse = 100.0;
+                        double percentScale = 100.0;
 
                         //remove 0.5 px from bottom/left edge...
-                        double lower = Math.Round(inverse * (double)(value - 0.5) / this.CurrentTileLayer.TilePixelWidth, 10);
+                        double lower = Math.Round(percentScale * (double)(value - 0.5) / this.CurrentTileLayer.TilePixelWidth, 10);
                         //add 0.49999 px to top/right edge...
-                        double raw = Math.Round(inverse * (double)(value + 0.49999) / this.CurrentTileLayer.TilePixelWidth, 10);
+                        double raw = Math.Round(percentScale * (double)(value + 0.49999) / this.CurrentTileLayer.TilePixelWidth, 10);
                         //floor raw % value to 2dp, basis of % values...
                         double raw_floored = Math.Floor(raw);
                         //floor raw % value to 1dp, basis of % set...
@@ -1269,7 +1269,7 @@ namespace Rendario.Applications.Perseus.Common.ViewModels
                         }
                         else //no?  you, best serve suspended computer (@_@)...
                         {
-                            final = Math.Round((100.0 * (double)(value) / this.CurrentTileLayer.TilePixelWidth), 2);//hope for the best!
+                            final = Math.Round((percentScale * (double)(value) / this.CurrentTileLayer.TilePixelWidth), 2);//hope for the best!
                         }
 
                         //build %
