@@ -937,8 +937,7 @@ namespace Rendario.Applications.Perseus.Common.ViewModels
                     this.TotalHfwViewOK = true;
                     // Total width is worked out from columns, tile width and horizontal overlap
                     // rather than stored.
-                    var totalHfw = StagePositioning.GetTotalSize(this.CurrentTileLayer.Columns, this.CurrentTileLayer.TileHfw.ToRendarioType(), new Percentage(this.CurrentTileLayer.HorizontalOverlap * 100.0));
-                    return totalHfw;
+                    return StagePositioning.GetTotalSize(this.CurrentTileLayer.Columns, this.CurrentTileLayer.TileHfw.ToRendarioType(), new Percentage(this.CurrentTileLayer.HorizontalOverlap * 100.0));
                 }
 
                 return null;
@@ -1139,8 +1138,7 @@ namespace Rendario.Applications.Perseus.Common.ViewModels
                 {
                     // Overlap is stored as a fraction of the tile, so pixels = height × fraction,
                     // rounded to the nearest pixel. Example: 1024 × 0.049 = 50.18, giving 50.
-                    double pxCount = Math.Round(this.CurrentTileLayer.TilePixelHeight * this.CurrentTileLayer.VerticalOverlap, 0);
-                    return (uint)pxCount;
+                    return (uint)Math.Round(this.CurrentTileLayer.TilePixelHeight * this.CurrentTileLayer.VerticalOverlap, 0);
                 }
 
                 return null;
@@ -1228,8 +1226,7 @@ namespace Rendario.Applications.Perseus.Common.ViewModels
                 {
                     // Pixels = tile width × horizontal overlap fraction, rounded. Example: 2048 ×
                     // 0.049 = 100.35, giving 100.
-                    double pxCount = Math.Round(this.CurrentTileLayer.TilePixelWidth * this.CurrentTileLayer.HorizontalOverlap, 0);
-                    return (uint)pxCount;
+                    return (uint)Math.Round(this.CurrentTileLayer.TilePixelWidth * this.CurrentTileLayer.HorizontalOverlap, 0);
                 }
 
                 return null;
@@ -1819,8 +1816,7 @@ namespace Rendario.Applications.Perseus.Common.ViewModels
                 uint newColumns = (uint)Math.Floor(Math.Sqrt(this.CurrentTileLayerLimits.TilesMax / ((double)this.Rows / this.Columns)));
                 // The maximum depends on the current tile HFW and overlap, so it changes whenever
                 // those are edited.
-                Length totalHfw = StagePositioning.GetTotalSize(newColumns, this.CurrentTileLayer.TileHfw.ToRendarioType(), new Percentage(this.CurrentTileLayer.HorizontalOverlap * 100.0));
-                return totalHfw;
+                return StagePositioning.GetTotalSize(newColumns, this.CurrentTileLayer.TileHfw.ToRendarioType(), new Percentage(this.CurrentTileLayer.HorizontalOverlap * 100.0));
             }
         }
 
