@@ -14,9 +14,7 @@ namespace Rendario.Applications.Perseus.Common.ViewModels
     using Rendario.Types;
 
     using Timer = System.Timers.Timer;
-    using ElapsedEventHandler = System.Timers.ElapsedEventHandler;
     using ElapsedEventArgs = System.Timers.ElapsedEventArgs;
-    using TimeSpan = System.TimeSpan;
     using Position = Rendario.Applications.Perseus.Base.Types.Position;
 
     /// <summary>
